@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -83,7 +82,7 @@ namespace ObmeLio
             if(length<=4194304)return await Fetch(uri,length,cancel,received);
             using(var memory=new MemoryStream(length))
             {
-                var clock=System.Diagnostics.Stopwatch.StartNew();
+                var clock=Stopwatch.StartNew();
                 int offset=0;
                 while(offset<length)
                 {

@@ -1,14 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
 using System.Net;
-using System.Net.Security;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
-using System.Threading;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace ObmeLio
 {

@@ -19,7 +19,7 @@ namespace ObmeLio
         private static int Main(string[] args)
         {
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            System.Reflection.Assembly me;
+            Assembly me;
             string json;
             string releaseKey;
             Settings settings;
@@ -28,7 +28,7 @@ namespace ObmeLio
             string hash;
             try
             {
-                me = System.Reflection.Assembly.GetExecutingAssembly();
+                me = Assembly.GetExecutingAssembly();
                 using (StreamReader reader = new StreamReader(me.GetManifestResourceStream("launcher.settings.json")))
                 {
                     json = reader.ReadToEnd();
