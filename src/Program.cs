@@ -19,31 +19,26 @@ namespace ObmeLio
         private static int Main(string[] args)
         {
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            Assembly me;
-            string json;
-            string releaseKey;
-            Settings settings;
-            bool check;
-            int i;
-            string hash;
             try
             {
-                me = Assembly.GetExecutingAssembly();
+                Assembly me = Assembly.GetExecutingAssembly();
+                string json;
                 using (StreamReader reader = new StreamReader(me.GetManifestResourceStream("launcher.settings.json")))
                 {
                     json = reader.ReadToEnd();
                 }
+                string releaseKey;
                 using (StreamReader reader = new StreamReader(me.GetManifestResourceStream("release-public.xml")))
                 {
                     releaseKey = reader.ReadToEnd();
                 }
-                settings = new JavaScriptSerializer().Deserialize<Settings>(json);
-                check = args.Contains("--check");
+                Settings settings = new JavaScriptSerializer().Deserialize<Settings>(json);
+                bool check = args.Contains("--check");
                 // Path and manifest overrides apply only in development builds. The loop stops one
                 // short of the end, so a flag with no value after it is ignored.
                 if (settings.development && args.Length > 1)
                 {
-                    for (i = 0; i < args.Length - 1; i++)
+                    for (int i = 0; i < args.Length - 1; i++)
                     {
                         if (args[i] == "--root")
                         {
@@ -58,7 +53,7 @@ namespace ObmeLio
                 // The mutex name is keyed on the normalized install folder: env vars expanded,
                 // made absolute and lower-cased, then SHA-256 hex, so differently written paths to
                 // the same folder collide and the name stays free of path characters.
-                hash = BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(Path.GetFullPath(Environment.ExpandEnvironmentVariables(settings.installRoot)).ToLowerInvariant()))).Replace("-", "");
+                string hash = BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(Path.GetFullPath(Environment.ExpandEnvironmentVariables(settings.installRoot)).ToLowerInvariant()))).Replace("-", "");
                 bool created;
                 // The "Local\" prefix limits the lock to the current session; the mutex is held
                 // until the using block ends, which covers the whole window lifetime.
