@@ -69,12 +69,12 @@ namespace ObmeLio {
             // Redirects are not followed, so each request goes only to the validated endpoint.
             var request = (HttpWebRequest)WebRequest.Create(url); request.Method = "POST"; request.ContentType = "application/json"; request.UserAgent = "ObmeLioLauncher/1"; request.AllowAutoRedirect = false; request.Timeout = 15000; request.ReadWriteTimeout = 15000;
             byte[] payload = Encoding.UTF8.GetBytes(Json.Serialize(data)); request.ContentLength = payload.Length;
-            using (Stream request_stream = await request.GetRequestStreamAsync()) { await request_stream.WriteAsync(payload, 0, payload.Length); }
-            using (var response = (HttpWebResponse)await request.GetResponseAsync()) using (Stream response_stream = response.GetResponseStream()) using (var buffer = new MemoryStream()) {
+            using (Stream requestStream = await request.GetRequestStreamAsync()) { await requestStream.WriteAsync(payload, 0, payload.Length); }
+            using (var response = (HttpWebResponse)await request.GetResponseAsync()) using (Stream responseStream = response.GetResponseStream()) using (var buffer = new MemoryStream()) {
                 var chunk = new byte[1024]; int count;
                 // Responses larger than 4096 bytes are rejected while reading, before anything is
                 // deserialized.
-                while ((count = await response_stream.ReadAsync(chunk, 0, chunk.Length)) > 0) { if (buffer.Length + count > 4096) { throw new IOException("Invalid installation authorization response."); } buffer.Write(chunk, 0, count); }
+                while ((count = await responseStream.ReadAsync(chunk, 0, chunk.Length)) > 0) { if (buffer.Length + count > 4096) { throw new IOException("Invalid installation authorization response."); } buffer.Write(chunk, 0, count); }
                 return Json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(buffer.ToArray()));
             }
         }
