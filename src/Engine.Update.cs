@@ -41,13 +41,13 @@ namespace ObmeLio
                     if(attempt>0)await Task.Delay(500*attempt,cancel);
                     try
                     {
-                        var watch=Stopwatch.StartNew();long lastNotice=-250;long finalBytes=completedBytes;
+                        var watch=Stopwatch.StartNew();long lastNotice=-250;long baseBytes=completedBytes;
                         var bytesReceived=new Action<long,long>(delegate(long count,long limit)
                         {
                             // Progress is throttled to one update per 150 ms, but the final count
                             // always reports so the bar reaches the end.
                             if(watch.ElapsedMilliseconds-lastNotice<150 && count!=limit)return;lastNotice=watch.ElapsedMilliseconds;
-                            Progress("Baixando arquivos do jogo...",(int)Math.Min(99,100.0*(finalBytes+count)/totalBytes));TransferProgress(count,limit,count/Math.Max(0.1,watch.Elapsed.TotalSeconds));
+                            Progress("Baixando arquivos do jogo...",(int)Math.Min(99,100.0*(baseBytes+count)/totalBytes));TransferProgress(count,limit,count/Math.Max(0.1,watch.Elapsed.TotalSeconds));
                         });
                         // A checked cast. Sizes are already capped at 1 GiB by Verify, so this
                         // fits in int.
